@@ -1,0 +1,19 @@
+/*
+ * Declares a sealed exception whose only data is a message kept by the base Exception.
+ */
+using System;
+using System.IO.Compression;
+using System.Security.Cryptography.X509Certificates;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace RivenLauncher
+{
+    internal sealed class LaunchError : Exception
+    {
+        /// <summary>
+        /// Message returns this text unchanged.
+        /// </summary>
+        public LaunchError(string message) : base(message) { }
+    }
+}
