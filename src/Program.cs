@@ -912,10 +912,10 @@ namespace RivenLauncher
 
         private static string Get(string path, int timeout = 20000)
         {
-            // Fixed host; non-success HTTP statuses surface as WebException from GetResponse,
-            // which Retry and callers treat as network failure.
-            HttpWebRequest r = (HttpWebRequest)WebRequest.Create("https://api.updates.example" + path);
-            r.UserAgent = "launcher/1.0.0.0"; r.Timeout = timeout;
+            // Non-success HTTP statuses surface as WebException from GetResponse, which Retry and
+            // callers treat as network failure.
+            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Config.ServerUrl + path);
+            r.UserAgent = "launcher/" + Config.Version; r.Timeout = timeout;
             using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
             using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 return sr.ReadToEnd();
@@ -994,8 +994,8 @@ namespace RivenLauncher
 
         private static void Download(string path, string file, long size, LoadForm form)
         {
-            HttpWebRequest r = (HttpWebRequest)WebRequest.Create("https://api.updates.example" + path);
-            r.UserAgent = "launcher/1.0.0.0"; r.Timeout = 60000; r.ReadWriteTimeout = 60000;
+            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Config.ServerUrl + path);
+            r.UserAgent = "launcher/" + Config.Version; r.Timeout = 60000; r.ReadWriteTimeout = 60000;
             using (WebResponse resp = r.GetResponse())
             using (Stream rs = resp.GetResponseStream())
             using (FileStream fs = File.Create(file))
