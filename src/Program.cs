@@ -914,7 +914,7 @@ namespace RivenLauncher
         {
             // Non-success HTTP statuses surface as WebException from GetResponse, which Retry and
             // callers treat as network failure.
-            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Config.ServerUrl + path);
+            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Config.Setting("RIVEN_SERVER_URL", Config.ServerUrl) + path);
             r.UserAgent = "launcher/" + Config.Version; r.Timeout = timeout;
             using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
             using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -994,7 +994,7 @@ namespace RivenLauncher
 
         private static void Download(string path, string file, long size, LoadForm form)
         {
-            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Config.ServerUrl + path);
+            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Config.Setting("RIVEN_SERVER_URL", Config.ServerUrl) + path);
             r.UserAgent = "launcher/" + Config.Version; r.Timeout = 60000; r.ReadWriteTimeout = 60000;
             using (WebResponse resp = r.GetResponse())
             using (Stream rs = resp.GetResponseStream())
