@@ -26,7 +26,8 @@ namespace RivenLauncher
             byte[] sig = Convert.FromBase64String((string)envelope["signature"]);
             // The signature covers the canonical re-serialization, not the received text, so key
             // order and whitespace in the reply do not matter.
-            if (payload == null || !Ed25519.Verify(Convert.FromBase64String(Config.Setting("RIVEN_PUBLIC_KEY", Config.PublicKey)), Canonical(payload), sig))
+            if (payload == null || !Ed25519.Verify(Convert.FromBase64String(
+                Config.Setting("RIVEN_PUBLIC_KEY", Config.PublicKey)), Canonical(payload), sig))
             {
                 throw new LaunchError("Ответ сервера не прошёл проверку подлинности. Загрузка остановлена.");
             }

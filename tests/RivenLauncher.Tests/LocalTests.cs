@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using RivenLauncher;
@@ -11,14 +12,26 @@ using Xunit;
 
 namespace RivenLauncher.Tests
 {
-    public class LocalTests
+    internal static class TestFiles
     {
-        internal static string TempDir()
+        public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "riven-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
+
+        // Paths that the test project's build file records: the stand-in server and stubs/.
+        public static string Built(string key)
+        {
+            foreach (AssemblyMetadataAttribute a in typeof(TestFiles).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
+                if (a.Key == key) return a.Value;
+            return null;
+        }
+    }
+
+    public class LocalTests
+    {
 
         private static void MakeApp(string dir, string marker)
         {
@@ -35,7 +48,7 @@ namespace RivenLauncher.Tests
         [Fact]
         public void PendingUpdateTakesNewestStrictlyNewerCandidate()
         {
-            string parent = TempDir();
+            string parent = TestFiles.TempDir();
             string app = Path.Combine(parent, "app");
             MakeApp(app, Marker("1.2"));
             MakeApp(app + ".new-a", Marker("1.4"));
@@ -56,10 +69,10 @@ namespace RivenLauncher.Tests
         [Fact]
         public void PendingUpdateKeepsAppWithoutNewerCandidate()
         {
-            string parent = TempDir();
+            string parent = TestFiles.TempDir();
             string app = Path.Combine(parent, "app");
             MakeApp(app, Marker("2.0"));
-            MakeApp(app + ".new-a", Marker("1.9"));
+            MakeApp(app + ".new-a", Marker("2.0"));
 
             Program.FinishPendingUpdate(app);
 

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using RivenLauncher;
 using Xunit;
 
@@ -21,10 +20,7 @@ namespace RivenLauncher.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            string exe = null;
-            foreach (AssemblyMetadataAttribute a in typeof(StandInServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
-                if (a.Key == "UpdateServer") exe = a.Value;
-            process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " " + options)
+            process = Process.Start(new ProcessStartInfo("mono", "\"" + TestFiles.Built("UpdateServer") + "\" " + port + " " + options)
             {
                 UseShellExecute = false, RedirectStandardOutput = true
             });
@@ -45,7 +41,7 @@ namespace RivenLauncher.Tests
     {
         private static string DataRoot()
         {
-            string root = LocalTests.TempDir();
+            string root = TestFiles.TempDir();
             Environment.SetEnvironmentVariable("RIVEN_LAUNCH_DIR", root);
             return root;
         }

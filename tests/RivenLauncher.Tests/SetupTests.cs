@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -25,9 +24,7 @@ namespace RivenLauncher.Tests
         // started the stand-in application, which is then ended.
         private static void StartDownloaded(string home, string data, string downloads)
         {
-            string stubs = null;
-            foreach (AssemblyMetadataAttribute a in typeof(SetupTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
-                if (a.Key == "Stubs") stubs = a.Value;
+            string stubs = TestFiles.Built("Stubs");
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(bin, "Riven Tool.exe"), Path.Combine(downloads, "Riven Tool.exe"));
             File.Copy(Path.Combine(bin, "libkernel32.so"), Path.Combine(downloads, "libkernel32.so"));
@@ -59,7 +56,7 @@ namespace RivenLauncher.Tests
         [Fact]
         public void SetupInstallsCopyStartsAppAndRemovesDownload()
         {
-            string home = LocalTests.TempDir(), data = Path.Combine(home, "data"), downloads = LocalTests.TempDir();
+            string home = TestFiles.TempDir(), data = Path.Combine(home, "data"), downloads = TestFiles.TempDir();
             using (new StandInServer()) StartDownloaded(home, data, downloads);
 
             Assert.True(File.Exists(Path.Combine(data, "Riven Tool.exe")));
@@ -70,7 +67,7 @@ namespace RivenLauncher.Tests
         [Fact]
         public void StartMovesLegacyDataIntoDataFolder()
         {
-            string home = LocalTests.TempDir(), data = Path.Combine(home, "data"), downloads = LocalTests.TempDir();
+            string home = TestFiles.TempDir(), data = Path.Combine(home, "data"), downloads = TestFiles.TempDir();
             string legacy = Path.Combine(home, ".local", "share", "RivenTool");
             Directory.CreateDirectory(Path.Combine(legacy, "logs"));
             File.WriteAllText(Path.Combine(legacy, "install.json"), "{}");
