@@ -11,7 +11,7 @@ namespace RivenLauncher.Tests
     // The stand-in update server from stubs/, run under Mono on a free port; Dispose stops it.
     internal sealed class StandInServer : IDisposable
     {
-        public readonly string Url, Key;
+        public readonly string Url;
         private readonly Process process;
 
         public StandInServer(string options = "")
@@ -25,9 +25,9 @@ namespace RivenLauncher.Tests
                 UseShellExecute = false, RedirectStandardOutput = true
             });
             Url = process.StandardOutput.ReadLine().Split(new char[] { '=' }, 2)[1];
-            Key = process.StandardOutput.ReadLine().Split(new char[] { '=' }, 2)[1];
+            string key = process.StandardOutput.ReadLine().Split(new char[] { '=' }, 2)[1];
             Environment.SetEnvironmentVariable("RIVEN_SERVER_URL", Url);
-            Environment.SetEnvironmentVariable("RIVEN_PUBLIC_KEY", Key);
+            Environment.SetEnvironmentVariable("RIVEN_PUBLIC_KEY", key);
         }
 
         public void Dispose()
