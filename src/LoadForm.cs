@@ -1,8 +1,8 @@
 /*
  * Builds a fixed-size, centred, dark startup window with a title, a status line and a progress
  * bar, and lets other threads update or close it. Status and Finish queue their work onto the
- * window's UI thread with BeginInvoke. Because of this they need a created handle, and Status
- * silently drops any update sent before that.
+ * window's UI thread with BeginInvoke. Because of this they need a created handle, and both
+ * silently drop any call made before it exists or after the window has closed.
  */
 using System;
 using System.Drawing;
@@ -82,6 +82,11 @@ namespace RivenLauncher
         /// <summary>
         /// Like Status, it is queued on the UI thread, so the loading thread can call it.
         /// </summary>
-        public void Finish() { BeginInvoke(new Action(() => Close())); }
+        public void Finish()
+        {
+            if (!IsHandleCreated) return;
+            try { BeginInvoke(new Action(() => Close())); }
+            catch (InvalidOperationException) { } // the user closed the window meanwhile
+        }
     }
 }

@@ -326,10 +326,11 @@ namespace RivenLauncher
                     if (!file.StartsWith(engineDir, StringComparison.OrdinalIgnoreCase)
                         && !file.StartsWith(binDir, StringComparison.OrdinalIgnoreCase))
                         continue;
-                    // Asks the window to close first and kills only after five seconds; stopped
-                    // becomes false if the process is still alive.
+                    // Asks the window to close first and kills only after five seconds, then waits
+                    // up to five more for the kill to take effect; stopped becomes false if the
+                    // process is still alive.
                     p.CloseMainWindow();
-                    if (!p.WaitForExit(5000)) p.Kill();
+                    if (!p.WaitForExit(5000)) { p.Kill(); p.WaitForExit(5000); }
                     if (!p.HasExited) stopped = false;
                 }
                 catch (Exception) { stopped = false; } // elevated or protected: leave it be

@@ -99,6 +99,18 @@ namespace RivenLauncher.Tests
             Assert.False(Program.ShowRunning(name));
         }
 
+        [Fact]
+        public void FinishBeforeTheWindowOpensOrAfterItClosesIsIgnored()
+        {
+            using (LoadForm form = new LoadForm())
+            {
+                form.Finish();
+                form.Show();
+                form.Close();
+                form.Finish();
+            }
+        }
+
         private static byte[] Hex(string hex)
         {
             byte[] b = new byte[hex.Length / 2];
