@@ -2,10 +2,6 @@
  * Declares a sealed exception whose only data is a message kept by the base Exception.
  */
 using System;
-using System.IO.Compression;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace RivenLauncher
 {
