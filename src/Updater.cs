@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -83,48 +84,48 @@ namespace RivenLauncher
     // Проверка подписи Ed25519 (RFC 8032) для .NET Framework 4.x на BigInteger.
     internal static class Ed25519
     {
-        private static readonly System.Numerics.BigInteger P = System.Numerics.BigInteger.Pow(2, 255) - 19;
-        private static readonly System.Numerics.BigInteger L = System.Numerics.BigInteger.Pow(2, 252)
-            + System.Numerics.BigInteger.Parse("27742317777372353535851937790883648493");
-        private static readonly System.Numerics.BigInteger D = Mod((-121665) * Inv(121666));
-        private static readonly System.Numerics.BigInteger I = System.Numerics.BigInteger.ModPow(2, (P - 1) / 4, P);
-        private static readonly System.Numerics.BigInteger[] B = MakeBase();
+        private static readonly BigInteger P = BigInteger.Pow(2, 255) - 19;
+        private static readonly BigInteger L = BigInteger.Pow(2, 252)
+            + BigInteger.Parse("27742317777372353535851937790883648493");
+        private static readonly BigInteger D = Mod((-121665) * Inv(121666));
+        private static readonly BigInteger I = BigInteger.ModPow(2, (P - 1) / 4, P);
+        private static readonly BigInteger[] B = MakeBase();
 
-        private static System.Numerics.BigInteger Mod(System.Numerics.BigInteger a)
+        private static BigInteger Mod(BigInteger a)
         {
             // BigInteger % keeps the dividend's sign, so −3 % P gives −3; adding P yields P − 3,
             // which keeps every result in [0, P).
-            System.Numerics.BigInteger r = a % P;
+            BigInteger r = a % P;
             return r.Sign < 0 ? r + P : r;
         }
 
-        private static System.Numerics.BigInteger Inv(System.Numerics.BigInteger a)
+        private static BigInteger Inv(BigInteger a)
         {
             // Fermat inverse a^(P−2) mod P; an input that is 0 mod P returns 0.
-            return System.Numerics.BigInteger.ModPow(Mod(a), P - 2, P);
+            return BigInteger.ModPow(Mod(a), P - 2, P);
         }
 
-        private static System.Numerics.BigInteger FromLe(byte[] b, int offset, int len)
+        private static BigInteger FromLe(byte[] b, int offset, int len)
         {
             // The constructor reads little-endian two's complement, so the extra zero high byte
             // stops a set top bit from making the value negative.
             byte[] a = new byte[len + 1]; // дополнение нулём: значение без знака
             Array.Copy(b, offset, a, 0, len);
-            return new System.Numerics.BigInteger(a);
+            return new BigInteger(a);
         }
 
         // x по y и знаковому биту; -1 обозначает, что такой точки нет.
-        private static System.Numerics.BigInteger RecoverX(System.Numerics.BigInteger y, int sign)
+        private static BigInteger RecoverX(BigInteger y, int sign)
         {
             if (y >= P) return -1;
             // From the curve equation −x² + y² = 1 + d·x²·y² it follows that x² = (y² − 1)/(d·y² +
             // 1).
-            System.Numerics.BigInteger x2 = Mod((y * y - 1) * Inv(D * y * y + 1));
+            BigInteger x2 = Mod((y * y - 1) * Inv(D * y * y + 1));
             if (x2.IsZero)
             {
-                return sign == 1 ? -1 : System.Numerics.BigInteger.Zero;
+                return sign == 1 ? -1 : BigInteger.Zero;
             }
-            System.Numerics.BigInteger x = System.Numerics.BigInteger.ModPow(x2, (P + 3) / 8, P);
+            BigInteger x = BigInteger.ModPow(x2, (P + 3) / 8, P);
             if (!Mod(x * x - x2).IsZero)
             {
                 x = Mod(x * I);
@@ -137,46 +138,46 @@ namespace RivenLauncher
             return x;
         }
 
-        private static System.Numerics.BigInteger[] MakeBase()
+        private static BigInteger[] MakeBase()
         {
             // The base point has y = 4/5 and even x.
-            System.Numerics.BigInteger y = Mod(4 * Inv(5));
-            System.Numerics.BigInteger x = RecoverX(y, 0);
-            return new System.Numerics.BigInteger[] { x, y, System.Numerics.BigInteger.One, Mod(x * y) };
+            BigInteger y = Mod(4 * Inv(5));
+            BigInteger x = RecoverX(y, 0);
+            return new BigInteger[] { x, y, BigInteger.One, Mod(x * y) };
         }
 
         // Точка в координатах extended (X, Y, Z, T). null: плохая кодировка.
-        private static System.Numerics.BigInteger[] Decode(byte[] b, int offset)
+        private static BigInteger[] Decode(byte[] b, int offset)
         {
             byte[] re = new byte[32];
             Array.Copy(b, offset, re, 0, 32);
             // The top bit of the last byte carries x's sign; clearing it leaves the 255-bit y.
             int sign = re[31] >> 7;
             re[31] &= 0x7f;
-            System.Numerics.BigInteger y = FromLe(re, 0, 32);
-            System.Numerics.BigInteger x = RecoverX(y, sign);
+            BigInteger y = FromLe(re, 0, 32);
+            BigInteger x = RecoverX(y, sign);
             if (x.Sign < 0) return null;
-            return new System.Numerics.BigInteger[] { x, y, System.Numerics.BigInteger.One, Mod(x * y) };
+            return new BigInteger[] { x, y, BigInteger.One, Mod(x * y) };
         }
 
         // Сложение точек в координатах extended.
-        private static System.Numerics.BigInteger[] Add(System.Numerics.BigInteger[] p, System.Numerics.BigInteger[] q)
+        private static BigInteger[] Add(BigInteger[] p, BigInteger[] q)
         {
             // These unified formulas also work when p equals q, which is why Mul doubles with
             // Add(p, p).
-            System.Numerics.BigInteger A = Mod((p[1] - p[0]) * (q[1] - q[0]));
-            System.Numerics.BigInteger B = Mod((p[1] + p[0]) * (q[1] + q[0]));
-            System.Numerics.BigInteger C = Mod(2 * p[3] * q[3] * D);
-            System.Numerics.BigInteger E = Mod(2 * p[2] * q[2]);
-            System.Numerics.BigInteger F = B - A, G = E - C, H = E + C, Ix = B + A;
-            return new System.Numerics.BigInteger[] { Mod(F * G), Mod(H * Ix), Mod(G * H), Mod(F * Ix) };
+            BigInteger A = Mod((p[1] - p[0]) * (q[1] - q[0]));
+            BigInteger B = Mod((p[1] + p[0]) * (q[1] + q[0]));
+            BigInteger C = Mod(2 * p[3] * q[3] * D);
+            BigInteger E = Mod(2 * p[2] * q[2]);
+            BigInteger F = B - A, G = E - C, H = E + C, Ix = B + A;
+            return new BigInteger[] { Mod(F * G), Mod(H * Ix), Mod(G * H), Mod(F * Ix) };
         }
 
-        private static System.Numerics.BigInteger[] Mul(System.Numerics.BigInteger s, System.Numerics.BigInteger[] p)
+        private static BigInteger[] Mul(BigInteger s, BigInteger[] p)
         {
             // Starts from the neutral point (0, 1, 1, 0) and scans s from its lowest bit; for s =
             // 5 (binary 101) it adds p and 4p, giving 5p.
-            System.Numerics.BigInteger[] q = { System.Numerics.BigInteger.Zero, System.Numerics.BigInteger.One, System.Numerics.BigInteger.One, System.Numerics.BigInteger.Zero };
+            BigInteger[] q = { BigInteger.Zero, BigInteger.One, BigInteger.One, BigInteger.Zero };
             for (; s > 0; s >>= 1)
             {
                 if (!s.IsEven) q = Add(q, p);
@@ -185,7 +186,7 @@ namespace RivenLauncher
             return q;
         }
 
-        private static bool Equal(System.Numerics.BigInteger[] p, System.Numerics.BigInteger[] q)
+        private static bool Equal(BigInteger[] p, BigInteger[] q)
         {
             // Compares affine x = X/Z and y = Y/Z by cross-multiplying, which avoids inversions; T
             // is ignored.
@@ -198,10 +199,10 @@ namespace RivenLauncher
             // Wrong lengths, undecodable points or S ≥ L return false without throwing, and
             // VerifiedPayload turns false into LaunchError.
             if (pub.Length != 32 || sig.Length != 64) return false;
-            System.Numerics.BigInteger[] A = Decode(pub, 0);
-            System.Numerics.BigInteger[] R = Decode(sig, 0);
+            BigInteger[] A = Decode(pub, 0);
+            BigInteger[] R = Decode(sig, 0);
             if (A == null || R == null) return false;
-            System.Numerics.BigInteger S = FromLe(sig, 32, 32);
+            BigInteger S = FromLe(sig, 32, 32);
             if (S >= L) return false;
             byte[] h;
             using (SHA512 sha = SHA512.Create())
@@ -215,7 +216,7 @@ namespace RivenLauncher
                 h = sha.ComputeHash(buf);
             }
             // The 64-byte digest is read as an unsigned little-endian integer and reduced mod L.
-            System.Numerics.BigInteger k = FromLe(h, 0, 64) % L;
+            BigInteger k = FromLe(h, 0, 64) % L;
             return Equal(Mul(S, B), Add(R, Mul(k, A)));
         }
     }
