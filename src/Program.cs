@@ -186,9 +186,9 @@ namespace RivenLauncher
 
         private static void EnableTls()
         {
-            // On frameworks that reject the extra protocol value, only TLS 1.2 is enabled; Run
+            // On frameworks that reject TLS 1.3, only TLS 1.2 is enabled; Run
             // calls this before the first HTTPS request.
-            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; } // TLS 1.3
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (NotSupportedException)
             { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         }
