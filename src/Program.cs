@@ -363,9 +363,7 @@ namespace RivenLauncher
                 // Returns at once once the new home holds a data or install marker; until then
                 // every start looks at the legacy folders again.
                 if (NewHomeMarked()) return;
-                string engine = LegacyEngineRoot();
-                string bin = LegacyRoot();
-                string[] olds = new string[] { engine, bin };
+                string[] olds = new string[] { LegacyEngineRoot(), LegacyRoot() };
                 bool any = false;
                 // SamePath keeps a DataRoot override that points at a legacy folder from copying
                 // onto itself or deleting the new home.
@@ -540,10 +538,9 @@ namespace RivenLauncher
 
         private static void RemoveLegacyShortcuts()
         {
-            string names = LegacyLauncher + ".lnk";
             // Covers both legacy names and the current one; only the user's own desktop folder is
             // touched.
-            foreach (string name in new string[] { names, LegacyProductOld + ".lnk", ProductName + ".lnk" })
+            foreach (string name in new string[] { LegacyLauncher + ".lnk", LegacyProductOld + ".lnk", ProductName + ".lnk" })
             {
                 try
                 {
@@ -819,11 +816,10 @@ namespace RivenLauncher
                 Dictionary<string, object> marker = js.Deserialize<Dictionary<string, object>>(
                     File.ReadAllText(Path.Combine(dir, Marker), Encoding.UTF8));
                 string version = (string)marker["version"];
-                long build;
                 object b;
                 // Example: version "2.1.0" with build 37 gives "2.1.0+b37"; a missing build, 0, or
                 // a value that is not an int or long gives "2.1.0".
-                build = marker.TryGetValue("build", out b) && (b is int || b is long)
+                long build = marker.TryGetValue("build", out b) && (b is int || b is long)
                     ? Convert.ToInt64(b) : 0;
                 return build > 0
                     ? version + "+b" + build.ToString(System.Globalization.CultureInfo.InvariantCulture)
