@@ -74,7 +74,7 @@ namespace RivenLauncher
                 {
                     bar.Style = ProgressBarStyle.Continuous;
                     // The clamp keeps Value within 0–1000; frac 0.9999 truncates to 999.
-                    bar.Value = Math.Max(0, Math.Min(1000, (int)(frac * 1000)));
+                    bar.Value = Math.Max(0, Math.Min(bar.Maximum, (int)(frac * bar.Maximum)));
                 }
             }));
         }
