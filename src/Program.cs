@@ -886,7 +886,7 @@ namespace RivenLauncher
             // Cache first: no round trip needed when the cached signed
             // descriptor already confirms this exe.
             Dictionary<string, object> cached = CachedBootstrap();
-            bool? known = cached == null ? (bool?)null : Authentic(cached, key, actual);
+            bool? known = cached == null ? null : Authentic(cached, key, actual);
             if (known == true) return Integrity.Ok;
             string raw;
             // A single request with a ten-second timeout and no retries, to keep startup short.
